@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+
+namespace WelnoVo.Client.Core;
+
+/// <summary>
+/// Flat folder row of a filter result. Carries no children.
+/// </summary>
+public sealed record FilteredFolderDto(
+    string Id,
+    string? ParentId,
+    string Name,
+    DateTimeOffset UpdatedAt,
+    System.Collections.Generic.List<TagDto>? Tags,
+    bool IsFavorite);
+
+/// <summary>
+/// Envelope of a filter result holding both files and folders.
+/// </summary>
+public sealed record FilteredEntitiesDto(
+    System.Collections.Generic.List<FileDto> Files,
+    System.Collections.Generic.List<FilteredFolderDto> Folders);

@@ -1,0 +1,1 @@
+namespace WelnoVo.Client.Core;
