@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using WelnoVo.Shared.Contracts;
 
 namespace WelnoVo.Client.Core;
 

@@ -41,3 +41,19 @@ public sealed record PresenceHeartbeatDto(List<PresenceUserDto> Users, Dictionar
 public sealed record PresenceUserDto(string UserId, string Status);
 public sealed record PresenceSharingDto(string UserId, string DisplayName);
 public sealed record TrashResultDto(List<TrashItemDto> Items, int PurgeDays = 0);
+
+/// <summary>
+/// Account as the server shows it; Role is "admin" or a plain user role. RoleIds may be null when
+/// the server sends none.
+/// </summary>
+public sealed record PublicUser(string Id, string Username, string DisplayName, string Role,
+    bool IsActive, List<string>? RoleIds = null);
+
+/// <summary>Login and refresh both answer with the user and a fresh token pair.</summary>
+public sealed record LoginResponse(PublicUser User, TokenPair Tokens);
+
+/// <summary>LockedBy is the holder's user id.</summary>
+public sealed record LockDto(string LockedBy, string LockedByName);
+
+public sealed record TagDto(string Id, string Name, string Color);
+public sealed record RoleDto(string Id, string Name, string Color, int MemberCount = 0, int FolderCount = 0);

@@ -354,7 +354,7 @@ public sealed partial class RealtimeClient
         {
             // Only the latest 200 messages are fetched; older ones outside that window are never
             // raised.
-            var list = await _api!.GetChannelMessagesAsync(channelId, since: null, limit: 200, ct).ConfigureAwait(false);
+            var list = await _api!.GetChannelMessagesAsync(channelId, before: null, limit: 200, ct).ConfigureAwait(false);
             // Bail if the joined channel changed while the request was in flight.
             if (_joinedChannelId != channelId) return;
             foreach (var m in list)

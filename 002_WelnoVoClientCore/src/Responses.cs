@@ -64,43 +64,12 @@ public sealed record StorageSummary(
     [property: JsonPropertyName("files_count")] int FilesCount,
     [property: JsonPropertyName("total_size_bytes")] long TotalSizeBytes);
 
-public sealed record ChatMessageDto(
-    string Id,
-    string From,
-    string Text,
-    [property: JsonPropertyName("file_id")] string? FileId,
-    [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt);
-
-public sealed record NotificationDto(
-    string Id,
-    string? Type,
-    string? Title,
-    string? Body,
-    [property: JsonPropertyName("is_read")] bool IsRead,
-    [property: JsonPropertyName("link_url")] string? LinkUrl,
-    [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt);
-
 public sealed record LocationDto(
     string Id,
     [property: JsonPropertyName("workspace_id")] string? WorkspaceId,
     string? Name,
     string? Path,
     [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt);
-
-/// <summary>
-/// UpdatedAt is always present. DeletedAt and ExpiresAt are null for files that are neither deleted
-/// nor scheduled to expire.
-/// </summary>
-public sealed record FileDto(
-    string Id,
-    string Name,
-    [property: JsonPropertyName("size_bytes")] long SizeBytes,
-    string? Version,
-    [property: JsonPropertyName("deleted_at")] DateTimeOffset? DeletedAt,
-    [property: JsonPropertyName("expires_at")] DateTimeOffset? ExpiresAt,
-    [property: JsonPropertyName("modified_range")] string? ModifiedRange,
-    [property: JsonPropertyName("updated_at")] DateTimeOffset UpdatedAt,
-    [property: JsonPropertyName("location_id")] string LocationId);
 
 public sealed record BrowseResponse(
     string Path,

@@ -1,0 +1,6 @@
+// Stand-in for the WelnoVo server: a small working replacement written from the client's calls
+// (002_WelnoVoClientCore/src/ApiClient.cs). State lives in memory; nothing is persisted.
+using WelnoVo.Server;
+
+var app = ServerApp.Create(args);
+app.Run();
