@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using WelnoVo.Desktop.Models;
 using WelnoVo.Desktop.Views.Dialogs;
 
 using WelnoVo.Client.Core;

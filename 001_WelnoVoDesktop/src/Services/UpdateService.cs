@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using Velopack;
 using WelnoVo.Desktop.Views.Dialogs;

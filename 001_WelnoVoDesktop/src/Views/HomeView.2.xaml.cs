@@ -36,7 +36,7 @@ public partial class HomeView : UserControl
 
         // Realtime events may arrive off the UI thread, so the reload is marshalled to the
         // dispatcher; it is skipped when the view is hidden.
-        App.Realtime.TasksChanged += _ =>
+        App.Realtime.TasksChanged += e =>
             Dispatcher.BeginInvoke(() => { if (IsVisible) _ = LoadAsync(); });
     }
 

@@ -95,8 +95,8 @@ namespace WelnoVo.Desktop.Views
         private void SyncDock(string tag)
         {
             // Tab controls may still be null while InitializeComponent raises the first Checked
-            // events.
-            if (TabHome == null) return;
+            // events: TabHome's IsChecked fires before the tabs after it exist.
+            if (TabSettings == null) return;
             // Setting the tabs' IsChecked raises Tab_Checked, which would navigate again; the flag
             // suppresses that, and the finally clears it even if a setter throws.
             _syncingNav = true;

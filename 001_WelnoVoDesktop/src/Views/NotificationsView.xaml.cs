@@ -87,3 +87,10 @@ public partial class NotificationsView : UserControl
         catch { }
     }
 }
+
+/// <summary>Ligne de la liste : non lue tant que ReadAt est vide.</summary>
+public sealed class NotificationRow
+{
+    public required NotificationDto Dto { get; init; }
+    public bool IsUnread => Dto.ReadAt is null;
+}

@@ -265,7 +265,7 @@ public partial class SettingsView : UserControl
         if (pass is null) return;
         try
         {
-            await App.Api.CreateUserAsync(username, pass, name);
+            await App.Api.CreateUserAsync(username, pass, name, null);
             await LoadUsersAsync();
         }
         catch (ApiException ex)
@@ -306,4 +306,10 @@ public partial class SettingsView : UserControl
             ModernMessageBox.Show(Owner, ex.Message, "WelnoVo", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
+}
+
+/// <summary>Ligne de la liste des utilisateurs (administration).</summary>
+public sealed class UserRow
+{
+    public required PublicUser Dto { get; init; }
 }

@@ -7,11 +7,11 @@ namespace WelnoVo.Desktop.Views.Dialogs;
 /// <summary>
 /// Sélecteur de modèle personnalisé trié par ordre alphabétique.
 /// </summary>
-public partial class TemplatePickerDialog : Window
+public partial class TemplateListDialog : Window
 {
     public FileDto? SelectedTemplate => TemplatesList.SelectedItem as FileDto;
 
-    public TemplatePickerDialog(IEnumerable<FileDto> templates)
+    public TemplateListDialog(IEnumerable<FileDto> templates)
     {
         InitializeComponent();
         // Names are sorted case-insensitively by the current culture. The first entry is
