@@ -450,6 +450,7 @@ public sealed partial class FilesViewModel : ObservableObject
             OwnerName = f.CreatedByName ?? "",
             UpdatedAt = f.UpdatedAt,
             VersionNumber = f.VersionNumber,
+            Dto = f,
             Lock = f.Lock,
             Tags = ToChips(f.Tags),
             IsFavorite = f.IsFavorite,

@@ -73,6 +73,8 @@ public sealed partial class FileSystemItem : ObservableObject
     [ObservableProperty] private bool _isEditing;
     [ObservableProperty] private string _editName = "";
     public int? VersionNumber { get; init; }
+    /// <summary>Fichier tel que le serveur l'a décrit (copies de travail) ; null pour un dossier.</summary>
+    public FileDto? Dto { get; init; }
     public List<TagChip> Roles { get; init; } = [];
     [ObservableProperty] private Media.ImageSource _thumbnail;
     private bool _thumbnailRequested;
@@ -90,6 +92,8 @@ public sealed partial class FileSystemItem : ObservableObject
     /// False whenever FileIconImage has no mapping for the extension and returns null.
     /// </summary>
     public bool HasIconImage => IconImage != null;
+    /// <summary>Vrai pour une image d'icône (pack URI), faux pour un glyphe (PDF, archives).</summary>
+    public bool IconIsUri => IconImage?.StartsWith("pack:") == true;
 
     // Le dossier emprunte le même chemin UriSource que les icônes de fichier.
     internal const string FolderIconUri = "pack://application:,,,/Assets/FileIcons/folder.png";

@@ -16,7 +16,7 @@ public partial class HomeView : UserControl
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(60) };
 
     // Extensions ouvertes dans l'éditeur intégré.
-    private static readonly HashSet<string> EditorExtensions = new()
+    internal static readonly HashSet<string> EditorExtensions = new()
         { "txt", "md", "markdown", "csv", "json", "xml", "html", "css", "js", "docx", "xlsx" };
 
     public HomeView()
