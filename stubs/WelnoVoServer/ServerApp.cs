@@ -15,7 +15,8 @@ public static class ServerApp
         {
             o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
         });
-        builder.Services.AddCors();
+        // The office page is built from a string (opaque origin): its text may be read from anywhere.
+        builder.Services.AddCors(o => o.AddPolicy("office", p => p.AllowAnyOrigin()));
         builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 64L * 1024 * 1024);
         var app = builder.Build();
         var cfg = app.Configuration;

@@ -123,7 +123,7 @@ public static class StandIns
             var v = ByVersion(versionId);
             return f is null || v is null ? NotFound()
                 : Results.Text(FileEndpoints.ExtractText(f.Name, v.Data) ?? "(aperçu indisponible)", "text/plain", Encoding.UTF8);
-        });
+        }).RequireCors("office");
         open.MapGet("/web-apps/apps/api/documents/api.js", () => Results.Text("""
             // Stand-in for the office document server's editor API: shows the document's name and text.
             window.DocsAPI = {

@@ -19,6 +19,7 @@ public sealed partial class CommentThreadVM
     /// </summary>
     public string MetaLabel => $"{Dto.AuthorName ?? "?"} · {Format.Date(Dto.CreatedAt)}";
     public string Content => Dto.Content;
+    public bool IsResolved => Dto.ResolvedAt is not null;
     public string ResolveLabel => IsResolved ? "Rouvrir" : "Résoudre";
     /// <summary>
     /// Resolved threads are drawn faded at 0.55 opacity; open threads stay fully opaque.

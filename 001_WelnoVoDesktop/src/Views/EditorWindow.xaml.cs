@@ -37,6 +37,7 @@ namespace WelnoVo.Desktop.Views
             Loaded += async (_, _) => await InitAsync(fileName);
             Closed += async (_, _) =>
             {
+                _ = App.Realtime.UnviewFileAsync(_fileId);
                 // Tells the editor the user is leaving before the browser is disposed; failures
                 // are ignored so closing always completes.
                 try { if (Browser.CoreWebView2 != null) await Browser.CoreWebView2.ExecuteScriptAsync("window.dalvobexLeave && window.dalvobexLeave()"); } catch { }
@@ -46,6 +47,7 @@ namespace WelnoVo.Desktop.Views
 
         async Task InitAsync(string fileName)
         {
+            await App.Realtime.ViewFileAsync(_fileId);
             var dataDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelnoVo", "WebView2");
             // Uses a per-user data folder under LocalApplicationData so the browser profile is
             // kept between sessions.
@@ -161,7 +163,7 @@ namespace WelnoVo.Desktop.Views
             {
                 var list = await App.Api.GetDocCommentsAsync(_fileId);
                 // Open threads come before resolved ones, newest first within each group.
-                CommentsList.ItemsSource = list.OrderBy(c => c.Resolved).ThenByDescending(c => c.CreatedAt)
+                CommentsList.ItemsSource = list.OrderBy(c => c.ResolvedAt != null).ThenByDescending(c => c.CreatedAt)
                     .Select(c => new CommentThreadVM
                     {
                         Dto = c,

@@ -14,6 +14,8 @@ public partial class PreviewPane : System.Windows.Controls.UserControl
     /// </summary>
     private int _generation; // anti-course : ignore les réponses d'un fichier déjà désélectionné
     private string? _tempPath;
+    /// <summary>Fichier affiché, signalé « en consultation » tant qu'il reste dans le panneau.</summary>
+    private string? _viewedFileId;
 
     private static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
         { "png", "jpg", "jpeg", "gif", "webp", "bmp", "ico" };
@@ -24,7 +26,12 @@ public partial class PreviewPane : System.Windows.Controls.UserControl
     public PreviewPane()
     {
         InitializeComponent();
-        Unloaded += (_, _) => CleanupTemp();
+        Unloaded += (_, _) =>
+        {
+            CleanupTemp();
+            if (_viewedFileId != null) _ = App.Realtime.UnviewFileAsync(_viewedFileId);
+            _viewedFileId = null;
+        };
     }
 
     private void CleanupTemp()
@@ -71,6 +78,9 @@ public partial class PreviewPane : System.Windows.Controls.UserControl
         var gen = ++_generation;
         // The previous temp file is deleted up front, even if the new selection needs no download.
         CleanupTemp();
+        if (_viewedFileId != null) await App.Realtime.UnviewFileAsync(_viewedFileId);
+        _viewedFileId = item is { IsFolder: false } ? item.Id : null;
+        if (_viewedFileId != null) await App.Realtime.ViewFileAsync(_viewedFileId);
 
         if (item == null || item.IsFolder)
         {

@@ -43,6 +43,7 @@ public sealed partial class CommentThreadVM
 
     public string DateLabel => Format.Date(Dto.CreatedAt);
     public string Content => Dto.Content;
+    public bool IsResolved => Dto.ResolvedAt is not null;
 
     // Un fil résolu s'efface visuellement mais reste accessible (icône inversée).
     public double Opacity => IsResolved ? 0.6 : 1.0;

@@ -93,6 +93,8 @@ public sealed class PreviewWindow : Window
         Loaded += async (_, _) => await LoadAsync();
         Closed += (_, _) =>
         {
+            // Le fichier n'est plus « en consultation ».
+            _ = App.Realtime.UnviewFileAsync(_fileId);
             _browser.Dispose();
             CleanupTemp();
         };
@@ -189,6 +191,8 @@ public sealed class PreviewWindow : Window
 
     private async Task LoadAsync()
     {
+        // Signale aux autres que ce fichier est consulté (remplace le précédent de la galerie).
+        await App.Realtime.ViewFileAsync(_fileId);
         try
         {
             if (!_browserReady)
