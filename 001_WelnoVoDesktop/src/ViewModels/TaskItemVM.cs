@@ -39,6 +39,9 @@ public sealed partial class TaskItemVM : ObservableObject
     public string AssigneeLabel => Dto.AssignedToName ?? "Non assignée";
     public string MetaLabel => $"créée par {Dto.CreatedByName ?? "?"} · {Format.Date(Dto.CreatedAt)}";
     public int UnreadCount => Dto.UnreadCount;
+    public bool IsArchived => Dto.ArchivedAt is not null;
+    public bool HasStart => Dto.StartAt is not null;
+    public bool HasDue => Dto.DueAt is not null;
     public int MessageCount => Dto.MessageCount;
 
     /// <summary>Rôles métier requis (affichés sous forme de mini-badges colorés).</summary>

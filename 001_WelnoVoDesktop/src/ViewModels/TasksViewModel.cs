@@ -356,7 +356,7 @@ public sealed partial class TasksViewModel : ObservableObject
         // The checkbox is updated before the server call so the UI reacts at once.
         item.IsDone = done; // optimiste (rollback via SyncChecklist si erreur)
         var taskId = SelectedTask.Id;
-        await ChecklistCallAsync(() => App.Api.UpdateTaskItemAsync(taskId, item.Id, isDone: done));
+        await ChecklistCallAsync(() => App.Api.UpdateTaskItemAsync(taskId, item.Id, done: done));
     }
 
     public async Task RenameItemAsync(ChecklistItemVM item, string title)

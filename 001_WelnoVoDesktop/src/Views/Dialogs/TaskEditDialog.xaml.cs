@@ -121,7 +121,7 @@ public partial class TaskEditDialog : Window
     {
         // Asks to write from scratch when the description is blank, otherwise to rewrite the
         // existing text; a null answer leaves it untouched.
-        var answer = Views.JarvisDialog.Ask(this,
+        var answer = JarvisDialog.Ask(this,
             string.IsNullOrWhiteSpace(DescriptionBox.Text) ? "write" : "rewrite",
             DescriptionBox.Text, null, null, "Mettre dans la description", false);
         if (answer is not null) DescriptionBox.Text = answer;
