@@ -631,7 +631,7 @@ public sealed partial class ChatViewModel : ObservableObject
             _ = MarkReadAsync(SelectedChannel);
     }
 
-    public async Task SendAsync(bool inThread)
+    public async Task SendAsync(bool inThread = false)
     {
         if (SelectedChannel is not { IsMember: true } channel) return;
 

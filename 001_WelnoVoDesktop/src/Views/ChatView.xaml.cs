@@ -110,10 +110,26 @@ public partial class ChatView : UserControl
         _vm.Users.Where(u => u.Id != App.Api.CurrentUser?.Id);
 
     /// <summary>Raccourci global : créer un salon.</summary>
-    public void QuickNewChannel() => NewChannel_Click(this, new RoutedEventArgs());
+    public async void QuickNewChannel()
+    {
+        await InitializeOnceAsync();
+        NewChannel_Click(this, new RoutedEventArgs());
+    }
 
     /// <summary>Raccourci global : nouveau message direct.</summary>
-    public void QuickNewDm() => NewDm_Click(this, new RoutedEventArgs());
+    public async void QuickNewDm()
+    {
+        await InitializeOnceAsync();
+        NewDm_Click(this, new RoutedEventArgs());
+    }
+
+    /// <summary>Les raccourcis peuvent précéder Loaded : les membres doivent être chargés avant les dialogues.</summary>
+    private async Task InitializeOnceAsync()
+    {
+        if (_initialized) return;
+        _initialized = true;
+        await _vm.InitializeAsync();
+    }
 
     private async void NewChannel_Click(object sender, RoutedEventArgs e)
     {
@@ -223,7 +239,7 @@ public partial class ChatView : UserControl
         var draft = _vm.MessageDraft ?? "";
         var text = JarvisDialog.Ask(Owner,
             string.IsNullOrWhiteSpace(draft) ? "reply" : "rewrite", draft, context,
-            acceptLabel: "Mettre dans le message");
+            applyLabel: "Mettre dans le message", allowReply: true);
         if (text is null) return;
         _vm.MessageDraft = text;
         MessageInput.Focus();
@@ -471,7 +487,8 @@ public partial class ChatView : UserControl
     private async void AttachTask_Click(object sender, RoutedEventArgs e)
     {
         List<TaskDto> tasks;
-        try { tasks = await App.Api.GetTasksAsync(includeDone: false); }
+        // Les tâches terminées ne sont pas proposées.
+        try { tasks = (await App.Api.GetTasksAsync()).Where(t => t.Status != "done").ToList(); }
         catch (ApiException ex) { Warn(ex.Message); return; }
         var dialog = new TaskPickerDialog(tasks) { Owner = Owner };
         if (dialog.ShowDialog() != true || dialog.SelectedTask is not { } task) return;
@@ -518,7 +535,7 @@ public partial class ChatView : UserControl
             var extension = Path.GetExtension(name).TrimStart('.').ToLowerInvariant();
             if (CoeditableExtensions.Contains(extension))
             {
-                new EditorWindow(fileId, name, publicShare: false) { Owner = Owner }.Show();
+                new EditorWindow(fileId, name, readOnly: false) { Owner = Owner }.Show();
                 return;
             }
             new PreviewWindow(fileId, name) { Owner = Owner }.Show();
@@ -552,7 +569,7 @@ public partial class ChatView : UserControl
         _vm.Messages.FirstOrDefault(m => m.Id == reply.Dto.ReplyToId);
 
     private void CloseThread_Click(object sender, RoutedEventArgs e) => _vm.CloseThread();
-    private async void ThreadSend_Click(object sender, RoutedEventArgs e) => await _vm.SendAsync(asThread: true);
+    private async void ThreadSend_Click(object sender, RoutedEventArgs e) => await _vm.SendAsync(inThread: true);
 
     private async void ThreadInput_PreviewKeyDown(object sender, KeyEventArgs e)
     {
@@ -564,7 +581,7 @@ public partial class ChatView : UserControl
             return;
         }
         e.Handled = true;
-        await _vm.SendAsync(asThread: true);
+        await _vm.SendAsync(inThread: true);
     }
 
     // --- Modifier / supprimer / épingler / enregistrer ---
