@@ -91,6 +91,8 @@ public partial class App : Application
         var main = new MainWindow();
         Current.MainWindow = main;
         main.Show();
+        // La fenêtre a maintenant un handle : les clics injectés sur sa barre de titre sont filtrés.
+        InjectedCaptionGuard.Attach(main);
     }
 
     /// <summary>
