@@ -21,11 +21,15 @@ public class MiscTests
         var viewers = new TaskCompletionSource<FileViewersEvent>(async);
         var files = new TaskCompletionSource(async);
         var notified = new TaskCompletionSource<NotificationEvent>(async);
+        var chat = new TaskCompletionSource<ChatMessageEvent>(async);
         rt.Connected += () => connected.TrySetResult();
         rt.PresenceUpdated += p => presence.TrySetResult(p);
         rt.FileViewersChanged += e => viewers.TrySetResult(e);
         rt.FilesChanged += _ => files.TrySetResult();
         rt.NotificationReceived += n => notified.TrySetResult(n);
+        rt.ChatMessageReceived += m => chat.TrySetResult(m);
+        var channel = (await srv.Admin.CreateChannelAsync("direct", null, false, new[] { marie.CurrentUser!.Id }))!;
+        await rt.JoinChannelAsync(channel.Id);
         await rt.ConnectAsync(srv.Admin);
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("away", (await presence.Task).Single(p => p.UserId == marie.CurrentUser!.Id).Status);
@@ -35,7 +39,9 @@ public class MiscTests
 
         await marie.RenameFileAsync(f.FileId, "b.txt");
         await marie.CreateTaskAsync("Pour l'admin", null, "low", "todo", srv.Admin.CurrentUser!.Id);
+        await marie.SendChannelMessageAsync(channel.Id, "Bonjour");
         await files.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Bonjour", (await chat.Task.WaitAsync(TimeSpan.FromSeconds(10))).Message.Content);
         Assert.Equal("task.assigned", (await notified.Task.WaitAsync(TimeSpan.FromSeconds(10))).Notification.Type);
         Assert.True(rt.IsConnected);
         await rt.DisposeAsync();

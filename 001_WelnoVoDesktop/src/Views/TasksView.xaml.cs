@@ -116,11 +116,21 @@ public partial class TasksView : UserControl
         }
         await _vm.SelectTaskAsync(task);
         var shown = _vm.AllFiltered.FirstOrDefault(t => t.Id == taskId);
-        if (_vm.IsListMode && shown != null)
+        if (_vm.IsListMode && shown != null) TaskList.SelectedItem = shown;
+        // Amène la carte à l'écran une fois la vue mise en page (colonnes ou liste).
+        await Dispatcher.InvokeAsync(() => FindCard(this, taskId)?.BringIntoView(),
+            System.Windows.Threading.DispatcherPriority.Loaded);
+    }
+
+    private static FrameworkElement? FindCard(DependencyObject parent, string taskId)
+    {
+        for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
         {
-            TaskList.SelectedItem = shown;
-            TaskList.ScrollIntoView(shown);
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if (child is FrameworkElement { Tag: TaskItemVM vm, IsVisible: true } card && vm.Id == taskId) return card;
+            if (FindCard(child, taskId) is { } found) return found;
         }
+        return null;
     }
 
     // ── Création, modification, statut, archives, suppression ────────────
