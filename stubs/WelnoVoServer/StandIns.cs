@@ -15,10 +15,6 @@ namespace WelnoVo.Server;
 
 public static class StandIns
 {
-    private static string _sample = "";
-    private static int _calls;
-    private static readonly Dictionary<string, JarvisJob> Jobs = new();
-
     /// <summary>The stand-in's "writing": rules over the text, one per mode.</summary>
     public static string Transform(string mode, string? instruction, string? text, string? context)
     {
@@ -39,17 +35,22 @@ public static class StandIns
 
     public static void Map(RouteGroupBuilder open, RouteGroupBuilder api, Store s)
     {
+        // Jarvis state belongs to this server instance.
+        var sample = "";
+        var calls = 0;
+        var jobs = new Dictionary<string, JarvisJob>();
+
         // ─── Jarvis ─────────────────────────────────────────────────
-        api.MapGet("/jarvis/status", () => Results.Json(new JarvisStatus(true, "regles-texte", "recherche-globale", 0, _calls, 0, _sample.Length > 0)));
+        api.MapGet("/jarvis/status", () => Results.Json(new JarvisStatus(true, "regles-texte", "recherche-globale", 0, calls, 0, sample.Length > 0)));
         api.MapPost("/jarvis/write", async (HttpContext ctx) =>
         {
             var b = await Body(ctx);
             var text = Transform(Store.Str(b, "mode") ?? "write", Store.Str(b, "instruction"), Store.Str(b, "text"), Store.Str(b, "context"));
-            if (Store.Str(b, "jobId") is { } jobId) Jobs[jobId] = new JarvisJob(text, true, null);
-            _calls++;
+            if (Store.Str(b, "jobId") is { } jobId) jobs[jobId] = new JarvisJob(text, true, null);
+            calls++;
             return Results.Json(new JarvisWriteResult(text, new JarvisUsage(0, 0, 0), 0));
         });
-        api.MapGet("/jarvis/jobs/{id}", (string id) => Results.Json(Jobs.GetValueOrDefault(id) ?? new JarvisJob("", false, null)));
+        api.MapGet("/jarvis/jobs/{id}", (string id) => Results.Json(jobs.GetValueOrDefault(id) ?? new JarvisJob("", false, null)));
         api.MapPost("/jarvis/search", async (HttpContext ctx) =>
         {
             var q = Store.Str(await Body(ctx), "q") ?? "";
@@ -59,15 +60,15 @@ public static class StandIns
                 .Concat(hits.Tasks.Select(t => new JarvisRef("task", t.TaskId, t.Title)))
                 .Concat(hits.Messages.Select(m => new JarvisRef("message", m.MessageId, m.Snippet, m.ChannelId)))
                 .DistinctBy(r => (r.Kind, r.Id)).ToList();
-            _calls++;
+            calls++;
             var answer = refs.Count == 0 ? $"Rien trouvé pour « {q} »."
                 : $"{refs.Count} élément(s) correspondent à « {q} » : " + string.Join(", ", refs.Take(5).Select(r => r.Title)) + ".";
             return Results.Json(new JarvisSearchResult(answer, refs, null, 0));
         });
-        api.MapGet("/jarvis/sample", () => Results.Json(new { sample = _sample }));
+        api.MapGet("/jarvis/sample", () => Results.Json(new { sample = sample }));
         api.MapPut("/jarvis/sample", async (HttpContext ctx) =>
         {
-            _sample = Store.Str(await Body(ctx), "sample")?.Trim() ?? "";
+            sample = Store.Str(await Body(ctx), "sample")?.Trim() ?? "";
             return Store.Ok();
         });
 
