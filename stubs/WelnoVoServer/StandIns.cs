@@ -65,7 +65,7 @@ public static class StandIns
                 : $"{refs.Count} élément(s) correspondent à « {q} » : " + string.Join(", ", refs.Take(5).Select(r => r.Title)) + ".";
             return Results.Json(new JarvisSearchResult(answer, refs, null, 0));
         });
-        api.MapGet("/jarvis/sample", () => Results.Json(new { sample = sample }));
+        api.MapGet("/jarvis/sample", () => Results.Json(new { sample }));
         api.MapPut("/jarvis/sample", async (HttpContext ctx) =>
         {
             sample = Store.Str(await Body(ctx), "sample")?.Trim() ?? "";
