@@ -63,12 +63,8 @@ public partial class App : Application
                 // Session refusée ou serveur injoignable : retour à la connexion.
             }
         }
-        if (Current.MainWindow is not LoginWindow { IsVisible: true })
-        {
-            var login = new LoginWindow();
-            Current.MainWindow = login;
-            login.Show();
-        }
+        // Sans effet si une session refusée y a déjà ramené.
+        RestartToLogin();
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -43,15 +43,17 @@ public sealed partial class Store
     public readonly List<ChatMsg> ChatMessages = new();
     public readonly HashSet<(string UserId, string MessageId)> Saved = new();
 
+    /// <summary>A DM is named after its other members, as the caller sees it.</summary>
+    public string ChannelName(ChannelRec c, User u) => c.Kind == "dm"
+        ? string.Join(", ", c.Members.Keys.Where(id => id != u.Id).Select(NameOf).DefaultIfEmpty(u.DisplayName))
+        : c.Name;
+
     public ChannelDto ToDto(ChannelRec c, User u)
     {
         var msgs = ChatMessages.Where(m => m.ChannelId == c.Id && !m.IsDeleted).ToList();
         var last = msgs.LastOrDefault();
         var isMember = c.Members.TryGetValue(u.Id, out var me);
-        var name = c.Kind == "dm"
-            ? string.Join(", ", c.Members.Keys.Where(id => id != u.Id).Select(NameOf).DefaultIfEmpty(u.DisplayName))
-            : c.Name;
-        return new ChannelDto(c.Id, c.Kind, name, c.Description, c.IsPrivate, c.CreatedBy, c.CreatedAt, c.UpdatedAt,
+        return new ChannelDto(c.Id, c.Kind, ChannelName(c, u), c.Description, c.IsPrivate, c.CreatedBy, c.CreatedAt, c.UpdatedAt,
             c.ArchivedAt, c.Members.Select(m => new ChannelMemberDto(m.Key, NameOf(m.Key), m.Value.Role)).ToList(),
             c.Members.Count, isMember,
             isMember ? msgs.Count(m => m.AuthorId != u.Id && m.CreatedAt > me.ReadAt) : 0,
@@ -78,7 +80,7 @@ public sealed partial class Store
                 p.Votes.GetValueOrDefault(u.Id)?.Contains(o.Id) == true)).ToList());
         return new ChatMessageDto(m.Id, m.ChannelId, m.AuthorId, NameOf(m.AuthorId), m.IsDeleted ? "" : m.Content,
             false, m.ReplyToId, ChatMessages.Count(r => r.ReplyToId == m.Id && !r.IsDeleted), m.CreatedAt, m.EditedAt,
-            m.IsDeleted, attachments, ToDto(channel, u).Name, m.IsPinned, Saved.Contains((u.Id, m.Id)), poll);
+            m.IsDeleted, attachments, ChannelName(channel, u), m.IsPinned, Saved.Contains((u.Id, m.Id)), poll);
     }
 }
 

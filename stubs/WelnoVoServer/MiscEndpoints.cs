@@ -46,7 +46,7 @@ public sealed partial class Store
         var messages = Want("messages") ? ChatMessages.Where(m => !m.IsDeleted && By(m.AuthorId)
                 && Channels.First(c => c.Id == m.ChannelId).Members.ContainsKey(u.Id)
                 && m.Content.Contains(q, StringComparison.OrdinalIgnoreCase))
-            .Select(m => new GlobalSearchMessageHit(m.Id, m.ChannelId, ToDto(Channels.First(c => c.Id == m.ChannelId), u).Name,
+            .Select(m => new GlobalSearchMessageHit(m.Id, m.ChannelId, ChannelName(Channels.First(c => c.Id == m.ChannelId), u),
                 m.AuthorId, NameOf(m.AuthorId), Snippet(m.Content, q), m.CreatedAt)).ToList() : new();
         return new GlobalSearchResult(names, contents, tasks, messages);
     }

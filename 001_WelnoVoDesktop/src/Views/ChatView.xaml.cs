@@ -60,11 +60,7 @@ public partial class ChatView : UserControl
     {
         // The sidebar can call this before Loaded has run. The shared flag makes sure
         // InitializeAsync runs only once, whichever path comes first.
-        if (!_initialized)
-        {
-            _initialized = true;
-            await _vm.InitializeAsync();
-        }
+        await InitializeOnceAsync();
         await _vm.OpenChannelByIdAsync(channelId);
     }
 
@@ -123,7 +119,7 @@ public partial class ChatView : UserControl
         NewDm_Click(this, new RoutedEventArgs());
     }
 
-    /// <summary>Les raccourcis peuvent précéder Loaded : les membres doivent être chargés avant les dialogues.</summary>
+    /// <summary>Les raccourcis et la barre latérale peuvent précéder Loaded : les membres doivent être chargés d'abord.</summary>
     private async Task InitializeOnceAsync()
     {
         if (_initialized) return;
