@@ -14,6 +14,8 @@ public sealed class ChannelRec
     public DateTimeOffset? ArchivedAt;
     /// <summary>userId → (role "owner"|"member", last read time).</summary>
     public Dictionary<string, (string Role, DateTimeOffset ReadAt)> Members = new();
+    /// <summary>Members in the channel's call, as the call page reports them.</summary>
+    public HashSet<string> InCall = new();
 }
 
 public sealed class ChatMsg
@@ -57,7 +59,8 @@ public sealed partial class Store
             c.ArchivedAt, c.Members.Select(m => new ChannelMemberDto(m.Key, NameOf(m.Key), m.Value.Role)).ToList(),
             c.Members.Count, isMember,
             isMember ? msgs.Count(m => m.AuthorId != u.Id && m.CreatedAt > me.ReadAt) : 0,
-            last?.CreatedAt, last?.Content ?? "", msgs.Count(m => m.IsPinned), new List<CallParticipantDto>());
+            last?.CreatedAt, last?.Content ?? "", msgs.Count(m => m.IsPinned),
+            c.InCall.Select(id => new CallParticipantDto(id, NameOf(id))).ToList());
     }
 
     public ChatMessageDto ToDto(ChatMsg m, User u)
@@ -184,6 +187,16 @@ public static class ChatEndpoints
             s.ChatRev++;
             return Store.Ok();
         });
+        // The call page says when its media has started (members only) and when it leaves the call.
+        IResult SetInCall(ChannelRec? c, HttpContext ctx, bool inCall)
+        {
+            if (c is null) return NoChannel();
+            if (inCall ? c.InCall.Add(ctx.Me().Id) : c.InCall.Remove(ctx.Me().Id)) s.ChatRev++;
+            return Store.Ok();
+        }
+        api.MapPost("/chat/channels/{id}/call", (string id, HttpContext ctx) => SetInCall(Member(ctx, id), ctx, true));
+        api.MapDelete("/chat/channels/{id}/call", (string id, HttpContext ctx)
+            => SetInCall(s.Channels.FirstOrDefault(c => c.Id == id), ctx, false));
         api.MapPost("/chat/channels/{id}/members", async (string id, HttpContext ctx) =>
         {
             var c = Member(ctx, id);

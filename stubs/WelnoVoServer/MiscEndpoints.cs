@@ -96,12 +96,16 @@ public static class MiscEndpoints
                 online.Where(u => u.ViewingFileId is not null).GroupBy(u => u.ViewingFileId!)
                     .ToDictionary(g => g.Key, g => g.Select(u => u.Id).ToList()),
                 new RevisionDto(s.FilesRev, s.TasksRev, s.NotifRev.GetValueOrDefault(me.Id), s.ChatRev),
-                new List<PresenceSharingDto>()));
+                online.Where(u => u.Sharing).Select(u => new PresenceSharingDto(u.Id, u.DisplayName)).ToList()));
         });
+        // The screen-share page says when its capture starts and stops.
+        api.MapPost("/presence/sharing", (HttpContext ctx) => { ctx.Me().Sharing = true; return Store.Ok(); });
+        api.MapDelete("/presence/sharing", (HttpContext ctx) => { ctx.Me().Sharing = false; return Store.Ok(); });
         api.MapPost("/presence/offline", (HttpContext ctx) =>
         {
             ctx.Me().LastBeat = null;
             ctx.Me().ViewingFileId = null;
+            ctx.Me().Sharing = false;
             return Store.Ok();
         });
 

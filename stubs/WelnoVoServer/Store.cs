@@ -10,7 +10,7 @@ namespace WelnoVo.Server;
 public sealed class User
 {
     public string Id = Store.NewId(), Username = "", PasswordHash = "", DisplayName = "", Role = "user";
-    public bool IsActive = true;
+    public bool IsActive = true, Sharing;
     public List<string> RoleIds = new();
     public DateTimeOffset? LastSeenAt, LastBeat;
     public string Status = "online";

@@ -49,6 +49,29 @@ public class MiscTests
     }
 
     [Fact]
+    public async Task ScreenShares_FollowTheSharePage()
+    {
+        await using var srv = await TestServer.StartAsync();
+        var marie = await srv.NewUserAsync("marie", "Marie");
+        await marie.HeartbeatAsync("online", null);
+        var changes = System.Threading.Channels.Channel.CreateUnbounded<List<PresenceSharingDto>>();
+        var rt = new RealtimeClient();
+        rt.ScreenSharesChanged += list => changes.Writer.TryWrite(list);
+        // What share.html sends with the token the view hands it.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", marie.AccessToken);
+        (await http.PostAsync(srv.Url + "/api/presence/sharing", null)).EnsureSuccessStatusCode();
+
+        await rt.ConnectAsync(srv.Admin);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        var sharing = await changes.Reader.ReadAsync(cts.Token);
+        Assert.Equal(("Marie", marie.CurrentUser!.Id), (sharing.Single().DisplayName, sharing.Single().UserId));
+        (await http.DeleteAsync(srv.Url + "/api/presence/sharing")).EnsureSuccessStatusCode();
+        Assert.Empty(await changes.Reader.ReadAsync(cts.Token));
+        await rt.DisposeAsync();
+    }
+
+    [Fact]
     public async Task Dashboard_GroupsMyTasksAndCounts()
     {
         await using var srv = await TestServer.StartAsync();

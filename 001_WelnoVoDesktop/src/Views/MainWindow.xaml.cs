@@ -28,11 +28,12 @@ namespace WelnoVo.Desktop.Views
 
             Loaded += async (_, _) =>
             {
+                // Mounted before polling starts, so the sharers of the first heartbeat reach it.
+                PreloadScreenShare();
                 await _vm.InitializeAsync();
                 UpdateGreeting();
                 WelnoVo.Desktop.Services.UpdateService.OfferLegacyCleanup(this);
                 WelnoVo.Desktop.Services.UpdateService.CheckOnStartupAsync();
-                PreloadScreenShare();
             };
             Closed += (_, _) =>
             {
