@@ -559,7 +559,9 @@ public static class FileEndpoints
         });
         api.MapDelete("/trash/{type}/{id}", (string type, string id, HttpContext ctx) =>
         {
-            var removed = type == "folder" ? PurgeFolder(s, id) : s.Files.RemoveAll(f => f.Id == id && f.DeletedAt is not null);
+            var removed = type == "folder"
+                ? s.Folders.Any(f => f.Id == id && f.DeletedAt is not null) ? PurgeFolder(s, id) : 0
+                : s.Files.RemoveAll(f => f.Id == id && f.DeletedAt is not null);
             if (removed == 0) return NotFound();
             s.FilesRev++;
             s.Record(ctx.Me(), type + ".purge", "Supprimé définitivement", type, id, "");

@@ -256,6 +256,9 @@ public sealed partial class FilesViewModel : ObservableObject
     }
 
     // ── Chargement ───────────────────────────────────────────────────────
+    /// <summary>Après une action de l'utilisateur : relance la recherche en mode recherche, sinon recharge la vue.</summary>
+    public Task ReloadAfterActionAsync() => IsSearchMode ? SearchAsync() : RefreshAsync();
+
     public async Task RefreshAsync()
     {
         if (IsTrashMode)

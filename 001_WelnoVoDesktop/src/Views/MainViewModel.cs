@@ -62,7 +62,16 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (n.ReadAt is null) NotificationsUnread++;
         NotificationSounds.PlayIfEnabled();
-        if (App.Settings.ToastsEnabled) WindowsToasts.Show(n.Title, n.Body ?? "");
+        if (App.Settings.ToastsEnabled) WindowsToasts.Show(n.Title, n.Body ?? "", ShowNotificationsSection);
+    }
+
+    /// <summary>Clic sur un toast : la fenêtre principale revient au premier plan, sur les notifications.</summary>
+    private static void ShowNotificationsSection()
+    {
+        if (Application.Current?.MainWindow is not MainWindow win) return;
+        if (win.WindowState == WindowState.Minimized) win.WindowState = WindowState.Normal;
+        win.Activate();
+        win.NavigateToSection("notifications");
     }
 
     public void ResetNotificationsUnread() => NotificationsUnread = 0;

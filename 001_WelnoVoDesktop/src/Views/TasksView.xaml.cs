@@ -52,7 +52,8 @@ public partial class TasksView : UserControl
             if (dueAt != null) patch["dueAt"] = dueAt;
             await UpdateAsync(task.Id, patch);
         };
-        Gantt.ShowNoDueRequested += () => _vm.NoDueOnly = true;
+        // The timeline draws only dated tasks, so the undated ones are shown in the list.
+        Gantt.ShowNoDueRequested += () => { _vm.NoDueOnly = true; _vm.Layout = "liste"; };
     }
 
     /// <summary>Premier chargement, qu'il vienne de Loaded ou d'une action rapide lancée avant.</summary>

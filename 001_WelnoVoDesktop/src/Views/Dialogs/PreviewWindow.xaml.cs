@@ -33,6 +33,9 @@ public sealed class PreviewWindow : Window
         return ext == "pdf" || ImageExtensions.Contains(ext);
     }
 
+    public static bool IsImage(string fileName)
+        => ImageExtensions.Contains(Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant());
+
     public PreviewWindow(string fileId, string fileName)
         : this(fileId, fileName, new(), 0) { }
 

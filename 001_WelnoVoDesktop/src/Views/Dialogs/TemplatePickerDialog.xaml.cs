@@ -95,7 +95,8 @@ public partial class TemplatePickerDialog : System.Windows.Window
 
     private void Name_Changed(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
-        if (!_settingName) _nameEdited = true;
+        // The XAML's "nouveau" raises this during InitializeComponent, before Loaded: not a name the user typed.
+        if (!_settingName && IsLoaded) _nameEdited = true;
         ErrorText.Visibility = Visibility.Collapsed;
     }
 
