@@ -166,17 +166,23 @@ public sealed class ApiClient : IDisposable
     /// <summary>Rotates the token pair. 401/403 means the session is gone.</summary>
     public async Task RefreshAsync(CancellationToken ct = default)
     {
-        // This check is outside the lock, so a session cleared by a concurrent refresh is only
-        // seen when this call reads RefreshToken inside the lock.
-        if (RefreshToken is null)
+        // The token is read before the lock, so a caller that waited can tell whether a concurrent
+        // refresh already rotated or cleared it.
+        var stale = RefreshToken;
+        if (stale is null)
             throw new ApiException(401, "no_session", "Aucune session.");
 
-        // The lock serializes refreshes, but a caller that waited here still posts its own refresh
-        // with whatever RefreshToken is current when it enters, so concurrent 401s lead to
-        // back-to-back rotations rather than one shared refresh.
+        // The lock serializes refreshes; a caller that waited here shares the refresh that ran
+        // meanwhile instead of rotating again or posting a cleared token.
         await _refreshLock.WaitAsync(ct);
         try
         {
+            if (RefreshToken != stale)
+            {
+                if (RefreshToken is null)
+                    throw new ApiException(401, "no_session", "Aucune session.");
+                return;
+            }
             // The refresh call also bypasses SendAsync, which would otherwise recurse into another
             // refresh on 401.
             using var resp = await _http.PostAsJsonAsync(BaseUrl + "/api/auth/refresh",

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Linq;
 
 namespace WelnoVo.Client.Core;
@@ -124,10 +125,11 @@ public sealed partial class RealtimeClient
     private int _lastTasksRev = -1;
     private int _lastNotifRev = -1;
     private int _lastChatRev = -1;
-    // id -> (EditedAt, IsDeleted, ReplyCount)
-    private readonly Dictionary<string, (DateTimeOffset? EditedAt, bool IsDeleted, int ReplyCount)> _seenChatMessages = new();
+    // id -> (EditedAt, IsDeleted, ReplyCount); concurrent because joins and primes come from the UI
+    // thread while the loop writes.
+    private readonly ConcurrentDictionary<string, (DateTimeOffset? EditedAt, bool IsDeleted, int ReplyCount)> _seenChatMessages = new();
     private readonly HashSet<string> _seenNotifications = new();
-    private readonly Dictionary<string, (DateTimeOffset? EditedAt, bool IsDeleted)> _seenMessages = new();
+    private readonly ConcurrentDictionary<string, (DateTimeOffset? EditedAt, bool IsDeleted)> _seenMessages = new();
     private readonly Dictionary<string, List<string>> _lastViewers = new();
     private List<string> _lastSharing = new();
     private async Task PollLoopAsync(CancellationToken ct)
@@ -135,6 +137,7 @@ public sealed partial class RealtimeClient
         // The first successful snapshot only records the revisions as a baseline, so nothing is
         // raised for changes made before connecting.
         var first = true;
+        var primed = false;
         var failures = 0;
         while (!ct.IsCancellationRequested)
         {
@@ -167,7 +170,7 @@ public sealed partial class RealtimeClient
                     _lastTasksRev = snap.Revision.Tasks;
                     _lastNotifRev = snap.Revision.Notif;
                     _lastChatRev = snap.Revision.Chat;
-                    await PrimeNotificationsAsync(ct).ConfigureAwait(false);
+                    primed = await PrimeNotificationsAsync(ct).ConfigureAwait(false);
                     first = false;
                 }
                 else
@@ -186,10 +189,16 @@ public sealed partial class RealtimeClient
                         _lastTasksRev = snap.Revision.Tasks;
                         TasksChanged?.Invoke(new TasksChangedEvent("changed", string.Empty));
                     }
-                    if (snap.Revision.Notif != _lastNotifRev)
+                    // Until priming succeeds each cycle primes again, so notifications already there
+                    // are not raised as new; the revision is stored only once a fetch succeeded.
+                    if (!primed)
+                    {
+                        primed = await PrimeNotificationsAsync(ct).ConfigureAwait(false);
+                    }
+                    else if (snap.Revision.Notif != _lastNotifRev
+                        && await EmitNewNotificationsAsync(ct).ConfigureAwait(false))
                     {
                         _lastNotifRev = snap.Revision.Notif;
-                        await EmitNewNotificationsAsync(ct).ConfigureAwait(false);
                     }
                     if (snap.Revision.Chat != _lastChatRev)
                     {
@@ -286,7 +295,7 @@ public sealed partial class RealtimeClient
     /// Primes the "already seen" set at sign-in so notifications that existed
     /// before the client connected don't replay as a burst of events.
     /// </summary>
-    private async Task PrimeNotificationsAsync(CancellationToken ct)
+    private async Task<bool> PrimeNotificationsAsync(CancellationToken ct)
     {
         try
         {
@@ -294,11 +303,12 @@ public sealed partial class RealtimeClient
             {
                 _seenNotifications.Add(n.Id);
             }
+            return true;
         }
-        catch { /* first sync will surface nothing until the next change */ }
+        catch { return false; /* the next cycle primes again */ }
     }
 
-    private async Task EmitNewNotificationsAsync(CancellationToken ct)
+    private async Task<bool> EmitNewNotificationsAsync(CancellationToken ct)
     {
         try
         {
@@ -315,8 +325,9 @@ public sealed partial class RealtimeClient
                 }
                 NotificationReceived?.Invoke(new NotificationEvent(n));
             }
+            return true;
         }
-        catch { /* transient */ }
+        catch { return false; /* transient */ }
     }
 
     private async Task PollMessagesAsync(string taskId, CancellationToken ct)
@@ -324,6 +335,8 @@ public sealed partial class RealtimeClient
         try
         {
             var list = await _api!.GetMessagesAsync(taskId, ct).ConfigureAwait(false);
+            // Bail if the joined task changed while the request was in flight.
+            if (_joinedTaskId != taskId) return;
             foreach (var m in list)
             {
                 if (!_seenMessages.TryGetValue(m.Id, out var seen))

@@ -60,6 +60,39 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task Concurrent401s_ShareOneRefresh()
+    {
+        await using var srv = await TestServer.StartAsync();
+        foreach (var (token, valid) in new[] { (srv.Admin.RefreshToken!, true), ("spent", false) })
+        {
+            var api = new ApiClient(new SlowRefresh());
+            api.Configure(srv.Url);
+            api.RestoreSession(token);
+            int rotated = 0, expired = 0;
+            api.TokensRefreshed += _ => Interlocked.Increment(ref rotated);
+            api.SessionExpired += () => Interlocked.Increment(ref expired);
+            var calls = Enumerable.Range(0, 3).Select(_ => api.GetUsersAsync()).ToArray();
+            if (valid)
+                await Task.WhenAll(calls);
+            else
+                foreach (var call in calls)
+                    Assert.Equal(401, (await Assert.ThrowsAsync<ApiException>(() => call)).StatusCode);
+            Assert.Equal((valid ? 1 : 0, valid ? 0 : 1), (rotated, expired));
+        }
+    }
+
+    /// <summary>Holds each refresh long enough for the other 401s to queue behind it.</summary>
+    private sealed class SlowRefresh() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.RequestUri!.AbsolutePath == "/api/auth/refresh")
+                await Task.Delay(300, ct);
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
     public async Task ExpiredAccessToken_IsRefreshedTransparently()
     {
         await using var srv = await TestServer.StartAsync("--AccessTokenSeconds", "1");

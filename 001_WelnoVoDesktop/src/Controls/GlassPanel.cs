@@ -316,8 +316,9 @@ public class GlassPanel : ContentControl
                 AlignmentY = AlignmentY.Top,
                 TileMode = TileMode.None,
             };
-            _blur.Fill = _brush;
         }
+        // Set outside the rebuild, so a blur rectangle from a re-applied template gets the brush too.
+        _blur.Fill = _brush;
 
         // Viewbox is the backdrop region under the panel, widened by BlurRadius on each side.
         // Example: panel 200x100 at (40,60) in the backdrop with radius 30 gives (10,30,260,160).

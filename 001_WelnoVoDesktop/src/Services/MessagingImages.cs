@@ -22,9 +22,8 @@ public static class MessagingImages
         if (img is null) return null;
         var dir = Path.Combine(Path.GetTempPath(), "WelnoVo", "ChatPaste");
         Directory.CreateDirectory(dir);
-        // Names have one-second resolution, so two pastes in the same second write to the same
-        // file.
-        var path = Path.Combine(dir, $"capture-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+        // Names carry milliseconds, so two pastes in the same second write to different files.
+        var path = Path.Combine(dir, $"capture-{DateTime.Now:yyyyMMdd-HHmmss-fff}.png");
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(img));
         // The stream is disposed at method exit, after Save has written the PNG.

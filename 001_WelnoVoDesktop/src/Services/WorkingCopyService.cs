@@ -41,11 +41,20 @@ public sealed class WorkingCopyService
         await App.Api.AcquireLockAsync(file.Id, 60);
 
         // 2) téléchargement de la version courante dans un dossier dédié
-        Directory.CreateDirectory(dir);
-        // The stream is closed before the watcher starts, so writing the download does not trigger
-        // an upload.
-        await using (var dest = File.Create(localPath))
-            await App.Api.DownloadFileAsync(file.Id, dest);
+        try
+        {
+            Directory.CreateDirectory(dir);
+            // The stream is closed before the watcher starts, so writing the download does not
+            // trigger an upload.
+            await using (var dest = File.Create(localPath))
+                await App.Api.DownloadFileAsync(file.Id, dest);
+        }
+        catch
+        {
+            // sans copie de travail, rien d'autre ne libérerait le verrou
+            try { await App.Api.ReleaseLockAsync(file.Id); } catch { }
+            throw;
+        }
 
         // 3) surveillance des enregistrements -> téléversements automatiques
         var watcher = new FileSystemWatcher(dir, file.Name)
@@ -104,6 +113,16 @@ public sealed class WorkingCopyService
         {
             // l'application écrit encore / fichier verrouillé : on retentera au prochain changement
         }
+        catch (Exception ex)
+        {
+            // réseau ou serveur indisponible : on signale, la copie locale est renvoyée au prochain
+            // enregistrement (une exception ici arrêterait l'application)
+            Application.Current.Dispatcher.Invoke(() =>
+                System.Windows.MessageBox.Show(
+                    $"Le téléversement a échoué : {ex.Message}\nVotre copie locale est conservée.",
+                    "Téléversement", System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Warning));
+        }
         finally { copy.Uploading = false; }
     }
 
@@ -116,17 +135,25 @@ public sealed class WorkingCopyService
         copy.Watcher.EnableRaisingEvents = false;
         copy.Watcher.Dispose();
         await copy.LockRenewTimer.DisposeAsync();
+        var uploaded = false;
         try
         {
             var v = await TransferService.Instance.UploadFileAsync(copy.LocalPath, null, fileId, copy.BaseVersion);
             if (v?.VersionNumber is int n) copy.BaseVersion = n;
+            uploaded = true;
         }
-        catch { /* best effort à la fermeture */ }
+        catch
+        {
+            // best effort à la fermeture : la copie locale, seule à porter les modifications, est gardée
+            System.Windows.MessageBox.Show(
+                $"Le dernier téléversement a échoué. Votre copie locale est conservée :\n{copy.LocalPath}",
+                "Téléversement", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+        }
         try { await App.Api.ReleaseLockAsync(fileId); } catch { }
         // The entry is removed even if the upload or the unlock failed, so the file can be checked
         // out again.
         _copies.Remove(fileId);
-        if (deleteLocal)
+        if (deleteLocal && uploaded)
         {
             try
             {
@@ -150,8 +177,17 @@ public sealed class WorkingCopyService
         var localPath = ChildPath(dir, $"{file.VersionNumber}_{file.Name}");
         if (!File.Exists(localPath))
         {
-            await using var dest = File.Create(localPath);
-            await App.Api.DownloadFileAsync(file.Id, dest);
+            try
+            {
+                await using var dest = File.Create(localPath);
+                await App.Api.DownloadFileAsync(file.Id, dest);
+            }
+            catch
+            {
+                // une copie partielle serait reprise telle quelle à la prochaine ouverture
+                try { File.Delete(localPath); } catch { }
+                throw;
+            }
         }
         try { File.SetAttributes(localPath, FileAttributes.ReadOnly); } catch { }
         OpenWithShell(localPath);

@@ -39,9 +39,9 @@ public sealed partial class ChannelItemVM : ObservableObject
     {
         get
         {
-            // This falls back to my own name for a DM with myself. A name that is empty would
-            // throw on name[0].
+            // This falls back to my own name for a DM with myself, and to "?" for an empty name.
             var name = Others.FirstOrDefault()?.DisplayName ?? App.Api.CurrentUser?.DisplayName ?? "?";
+            if (name.Length == 0) name = "?";
             var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // With two or more words, the first letters of the first two are used, for example
             // "Anne Marie Roy" gives "AM". A single word gives only its first letter.

@@ -741,6 +741,8 @@ public sealed partial class ChatViewModel : ObservableObject
             try
             {
                 var older = await App.Api.GetChannelMessagesAsync(channel.Id, limit: 1000);
+                // un autre salon a pu être ouvert pendant la requête
+                if (SelectedChannel?.Id != channel.Id) return;
                 foreach (var dto in older) AddMessage(dto);
                 App.Realtime.PrimeChannelMessages(older);
             }

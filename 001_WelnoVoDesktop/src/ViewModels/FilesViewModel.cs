@@ -148,7 +148,7 @@ public sealed partial class FilesViewModel : ObservableObject
     private Task ReapplyAsync()
     {
         // Changing the type, author or period filter reloads whatever view is active, so the
-        // filter applies to search and recent results too.
+        // filter applies to search and recent results too (but for the author, which search hits lack).
         if (IsSearchMode) return SearchAsync();
         if (IsRecentMode) return LoadRecentAsync();
         return ApplyViewAsync();
@@ -181,7 +181,8 @@ public sealed partial class FilesViewModel : ObservableObject
             if (!matches) return false;
         }
 
-        if (FilterAuthor != null && item.OwnerName != FilterAuthor) return false;
+        // Search hits carry no author, so the author filter cannot narrow them.
+        if (FilterAuthor != null && !IsSearchMode && item.OwnerName != FilterAuthor) return false;
 
         if (FilterPeriod != null)
         {
@@ -389,25 +390,31 @@ public sealed partial class FilesViewModel : ObservableObject
         }
         catch
         {
-            AllTags = new List<TagDto>();
+            // The previous tags and the tag filter stay in place until a later refresh succeeds.
+            return;
         }
         // The selection is saved before TagChoices is cleared, because clearing can make a bound
-        // selector push null back into TagFilterId.
+        // selector push null back into TagFilterId. The rebuild runs with the squelch flag set,
+        // because RefreshAsync goes on to load the view itself and a second reload would race
+        // with it.
         var selected = TagFilterId;
+        _squelchFilterRefresh = true;
         TagChoices.Clear();
         TagChoices.Add(TagFilterChoice.All);
         foreach (var tag in AllTags)
             TagChoices.Add(new TagFilterChoice { Id = tag.Id, Name = tag.Name });
-        // The selected tag is no longer among the tags. The filter is cleared with the squelch
-        // flag set, because RefreshAsync goes on to load the view itself and a second reload would
-        // race with it.
+        // The selected tag is no longer among the tags: the filter is cleared. Otherwise the saved
+        // selection is assigned back.
         if (selected != null && AllTags.All(t => t.Id != selected))
         {
             // L'étiquette filtrée n'existe plus : on retire le filtre sans recharger.
-            _squelchFilterRefresh = true;
             TagFilterId = null;
-            _squelchFilterRefresh = false;
         }
+        else
+        {
+            TagFilterId = selected;
+        }
+        _squelchFilterRefresh = false;
     }
 
     private async Task LoadAuthorChoicesAsync()
@@ -699,6 +706,7 @@ public sealed partial class FilesViewModel : ObservableObject
         IsTrashMode = false;
         IsRecentMode = false;
         IsLoading = true;
+        ErrorMessage = null;
         try
         {
             var results = await App.Api.SearchAsync(q);

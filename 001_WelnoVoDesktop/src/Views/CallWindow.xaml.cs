@@ -93,7 +93,7 @@ public partial class CallWindow : Window
                 {
                     // A message without a "type" property throws and is dropped by the catch;
                     // unknown types fall through the switch.
-                    var doc = JsonDocument.Parse(e.WebMessageAsJson);
+                    using var doc = JsonDocument.Parse(e.WebMessageAsJson);
                     var type = doc.RootElement.GetProperty("type").GetString();
                     Dispatcher.Invoke(() =>
                     {

@@ -220,7 +220,10 @@ namespace WelnoVo.Desktop.Views
         {
             if (sender is not FrameworkElement fe || fe.Tag is not CommentThreadVM vm) return;
             try { await App.Api.ResolveDocCommentAsync(_fileId, vm.Dto.Id); await LoadCommentsAsync(); }
-            catch { }
+            catch (Exception ex)
+            {
+                ModernMessageBox.Show(this, ex is ApiException ae ? ae.Message : "Résolution impossible.", "Commentaires", icon: MessageBoxImage.Warning);
+            }
         }
 
         async void DeleteComment_Click(object sender, RoutedEventArgs e)

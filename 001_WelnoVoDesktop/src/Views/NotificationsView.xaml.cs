@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using WelnoVo.Client.Core;
+using WelnoVo.Desktop.Views.Dialogs;
 
 namespace WelnoVo.Desktop.Views;
 
@@ -31,7 +32,11 @@ public partial class NotificationsView : UserControl
             // never blocks clicks.
             EmptyText.Visibility = list.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // Signalé seulement à l'écran : un rechargement en arrière-plan reste muet.
+            if (IsVisible) Warn(ex is ApiException ae ? ae.Message : "Impossible de charger les notifications.");
+        }
     }
 
     private async void UnreadOnly_Changed(object sender, RoutedEventArgs e) => await LoadAsync();
@@ -44,8 +49,14 @@ public partial class NotificationsView : UserControl
             (Window.GetWindow(this)?.DataContext as MainViewModel)?.ResetNotificationsUnread();
             await LoadAsync();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Warn(ex is ApiException ae ? ae.Message : "Impossible de tout marquer comme lu.");
+        }
     }
+
+    private void Warn(string message)
+        => ModernMessageBox.Show(Window.GetWindow(this), message, "Notifications", MessageBoxButton.OK, MessageBoxImage.Warning);
 
     // Double-clic = ouvrir la destination (canal / tâche) et marquer lu
     private async void List_MouseDoubleClick(object sender, MouseButtonEventArgs e)

@@ -9,6 +9,7 @@ namespace WelnoVo.Desktop.Views;
 public partial class PreviewPane : System.Windows.Controls.UserControl
 {
     private bool _browserReady;
+    private Task<bool>? _browserInit;
     /// <summary>
     /// Each call to ShowAsync bumps this; work finishing with an older value drops its result.
     /// </summary>
@@ -122,8 +123,12 @@ public partial class PreviewPane : System.Windows.Controls.UserControl
 
         try
         {
-            if (!await EnsureBrowserAsync())
+            // A selection made during the first initialization awaits it instead of starting a
+            // second one, which would fail.
+            if (!await (_browserInit ??= EnsureBrowserAsync()))
             {
+                _browserInit = null;
+                if (gen != _generation) return;
                 LoadingText.Visibility = System.Windows.Visibility.Collapsed;
                 InfoPanel.Visibility = System.Windows.Visibility.Visible;
                 InfoIcon.Text = item.Icon;
@@ -144,8 +149,17 @@ public partial class PreviewPane : System.Windows.Controls.UserControl
                 // A random name keeps concurrent or repeated previews from colliding in the shared
                 // folder.
                 var temp = Path.Combine(serveDir, $"pane-{Guid.NewGuid():N}{Path.GetExtension(item.Name)}");
-                await using (var fs = File.Create(temp))
-                    await App.Api.DownloadFileAsync(item.Id, fs);
+                try
+                {
+                    await using (var fs = File.Create(temp))
+                        await App.Api.DownloadFileAsync(item.Id, fs);
+                }
+                catch
+                {
+                    // A partial download is not recorded anywhere, so it is removed here.
+                    try { File.Delete(temp); } catch { }
+                    throw;
+                }
                 // If another selection started during the download, this file is removed right
                 // away since nothing will clean it up later.
                 if (gen != _generation) { try { File.Delete(temp); } catch { } return; }

@@ -111,7 +111,10 @@ public partial class SettingsView : UserControl
             var users = await App.Api.GetUsersAsync();
             UsersList.ItemsSource = users.Select(u => new UserRow { Dto = u }).ToList();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            ModernMessageBox.Show(Owner, ex is ApiException ae ? ae.Message : "Impossible de charger les utilisateurs.", "WelnoVo", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void Sounds_Changed(object sender, RoutedEventArgs e)

@@ -105,6 +105,10 @@ public partial class AdminActivityWindow : Window
         {
             Warn(ex.Message);
         }
+        catch (Exception ex)
+        {
+            Warn("Chargement impossible : " + ex.Message);
+        }
         finally { Loading.Visibility = Visibility.Collapsed; }
     }
 

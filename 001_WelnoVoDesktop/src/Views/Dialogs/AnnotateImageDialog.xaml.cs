@@ -194,8 +194,10 @@ public partial class AnnotateImageDialog : Window
         Scene.ReleaseMouseCapture();
         var end = e.GetPosition(Layer);
         // Drags of 2 px or less in both axes count as clicks and are discarded. This uses the
-        // unclamped end point, unlike MouseMove.
-        var moved = Math.Abs(end.X - _start.X) > 2 || Math.Abs(end.Y - _start.Y) > 2;
+        // unclamped end point, unlike MouseMove; a pen stroke that went farther counts even when
+        // it loops back near its start.
+        var moved = Math.Abs(end.X - _start.X) > 2 || Math.Abs(end.Y - _start.Y) > 2
+            || _draft is Polyline stroke && stroke.Points.Any(p => Math.Abs(p.X - _start.X) > 2 || Math.Abs(p.Y - _start.Y) > 2);
         var draft = _draft;
         _draft = null;
         _pen = null;

@@ -18,6 +18,7 @@ public partial class GlobalSearchWindow : Window
     /// </summary>
     private bool _ready;   // true une fois le filtre auteur rempli
     private bool _jarvisEnabled;
+    private int _searchGeneration; // seule la dernière recherche lancée affiche sa réponse
 
     public GlobalSearchWindow(string? initialQuery = null)
     {
@@ -91,9 +92,11 @@ public partial class GlobalSearchWindow : Window
 
         HintText.Visibility = EmptyText.Visibility = Visibility.Collapsed;
         LoadingBar.Visibility = Visibility.Visible;
+        var generation = ++_searchGeneration;
         try
         {
             var res = await App.Api.GlobalSearchAsync(q, type, string.IsNullOrEmpty(authorId) ? null : authorId);
+            if (generation != _searchGeneration) return;
             // Messages may be null in the response and are treated as an empty list. Names,
             // Contents and Tasks are used without a null check.
             var messages = res.Messages ?? new List<GlobalSearchMessageHit>();
@@ -117,7 +120,7 @@ public partial class GlobalSearchWindow : Window
             JarvisAnswer.Visibility = Visibility.Collapsed;
         }
         catch (Exception ex) { ModernMessageBox.Show(this, ex is ApiException a ? a.Message : "Recherche impossible.", "Recherche globale", MessageBoxButton.OK, MessageBoxImage.Warning); }
-        finally { LoadingBar.Visibility = Visibility.Collapsed; }
+        finally { if (generation == _searchGeneration) LoadingBar.Visibility = Visibility.Collapsed; }
     }
 
     /// <summary>Sur une question (« ? » ou phrase longue), Jarvis est proposé d'office, sans Ctrl+Entrée.</summary>

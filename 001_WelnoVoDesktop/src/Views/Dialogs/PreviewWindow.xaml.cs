@@ -25,6 +25,9 @@ public sealed class PreviewWindow : Window
     private readonly TextBlock _loading;
     private string? _tempPath;
     private bool _browserReady;
+    // Chaque chargement porte un numéro : un chargement dépassé par une navigation plus récente
+    // n'affiche rien.
+    private int _loadGeneration;
 
     /// <summary>Les PDF et les images s'affichent nativement (visionneuse rapide, légère).</summary>
     public static bool IsNativePreview(string fileName)
@@ -175,7 +178,8 @@ public sealed class PreviewWindow : Window
     /// <summary>Passe au fichier suivant (+1) ou précédent (-1) de la galerie.</summary>
     private void Navigate(int delta)
     {
-        if (_gallery.Count <= 1) return;
+        // Avant la fin de la première initialisation du navigateur, une seconde la relancerait.
+        if (_gallery.Count <= 1 || !_browserReady) return;
         _galleryIndex = (_galleryIndex + delta + _gallery.Count) % _gallery.Count;
         (_fileId, _fileName) = _gallery[_galleryIndex];
         Title = "Aperçu — " + _fileName;
@@ -194,6 +198,7 @@ public sealed class PreviewWindow : Window
 
     private async Task LoadAsync()
     {
+        var generation = ++_loadGeneration;
         // Signale aux autres que ce fichier est consulté (remplace le précédent de la galerie).
         await App.Realtime.ViewFileAsync(_fileId);
         try
@@ -228,9 +233,14 @@ public sealed class PreviewWindow : Window
             {
                 // Fichier natif : visionneuses PDF et image rapides.
                 Directory.CreateDirectory(PreviewDir);
-                _tempPath = Path.Combine(PreviewDir, $"{Guid.NewGuid():N}-{SafeName(_fileName)}");
-                await using (var dest = File.Create(_tempPath))
+                var path = _tempPath = Path.Combine(PreviewDir, $"{Guid.NewGuid():N}-{SafeName(_fileName)}");
+                await using (var dest = File.Create(path))
                     await App.Api.DownloadFileAsync(_fileId, dest);
+                if (generation != _loadGeneration)
+                {
+                    try { File.Delete(path); } catch { }
+                    return;
+                }
 
                 if (ext == "pdf")
                 {
@@ -245,6 +255,7 @@ public sealed class PreviewWindow : Window
             }
 
             var preview = await App.Api.GetFilePreviewAsync(_fileId);
+            if (generation != _loadGeneration) return;
             bool isDark = App.Settings.Theme == "sombre";
             _browser.NavigateToString(BuildHtml(preview, isDark));
         }
@@ -258,7 +269,7 @@ public sealed class PreviewWindow : Window
             _browser.NavigateToString("<p style='font-family:Segoe UI;padding:20px;color:#c00'>" +
                 "Aperçu indisponible : " + WebUtility.HtmlEncode(ex.Message) + "</p>");
         }
-        finally { _loading.Visibility = Visibility.Collapsed; }
+        finally { if (generation == _loadGeneration) _loading.Visibility = Visibility.Collapsed; }
     }
 
     private static string PreviewDir =>
