@@ -1,5 +1,5 @@
 // Stand-in for the WelnoVo server: a small working replacement written from the client's calls
-// (002_WelnoVoClientCore/src/ApiClient.cs). State lives in memory; nothing is persisted.
+// (WelnoVo.Client.Core/src/ApiClient.cs). State lives in memory; nothing is persisted.
 using WelnoVo.Server;
 
 var app = ServerApp.Create(args);
