@@ -1,1 +1,0 @@
-namespace WelnoVo.Client.Core;
