@@ -18,7 +18,7 @@ public sealed record FileDto(
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     LockDto? Lock,
-    System.Collections.Generic.List<TagDto>? Tags = null,
+    List<TagDto>? Tags = null,
     bool IsFavorite = false,
     bool IsUnseen = false,
     int CommentCount = 0,

@@ -11,12 +11,12 @@ public sealed record FilteredFolderDto(
     string? ParentId,
     string Name,
     DateTimeOffset UpdatedAt,
-    System.Collections.Generic.List<TagDto>? Tags,
+    List<TagDto>? Tags,
     bool IsFavorite);
 
 /// <summary>
 /// Envelope of a filter result holding both files and folders.
 /// </summary>
 public sealed record FilteredEntitiesDto(
-    System.Collections.Generic.List<FileDto> Files,
-    System.Collections.Generic.List<FilteredFolderDto> Folders);
+    List<FileDto> Files,
+    List<FilteredFolderDto> Folders);

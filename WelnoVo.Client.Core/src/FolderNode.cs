@@ -21,10 +21,10 @@ public sealed class FolderNode
     public DateTimeOffset CreatedAt { get; set; }
     public string CreatedBy { get; set; } = "";
     public bool CanWrite { get; set; } = true;
-    public System.DateTimeOffset UpdatedAt { get; set; }
-    public System.Collections.Generic.List<TagDto>? Tags { get; set; }
+    public DateTimeOffset UpdatedAt { get; set; }
+    public List<TagDto>? Tags { get; set; }
     public bool IsFavorite { get; set; }
-    public System.Collections.Generic.List<FolderRoleDto>? Roles { get; set; }
+    public List<FolderRoleDto>? Roles { get; set; }
     public int UnseenCount { get; set; }
     /// <summary>
     /// Children starts as an empty list, so leaf nodes never hold null.

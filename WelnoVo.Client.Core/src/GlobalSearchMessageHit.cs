@@ -1,6 +1,6 @@
 namespace WelnoVo.Client.Core;
 
-/// <summary>群聊訊息搜尋命中。</summary>
+/// <summary>Chat message search hit.</summary>
 public sealed record GlobalSearchMessageHit(
     string MessageId,
     string ChannelId,

@@ -312,10 +312,10 @@ public sealed partial class RealtimeClient
     {
         try
         {
-            var unread = (await _api!.GetNotificationsAsync(ct: ct).ConfigureAwait(false)).ToList();
+            var notifications = await _api!.GetNotificationsAsync(ct: ct).ConfigureAwait(false);
             // Walked in reverse so the oldest new notification is raised first, assuming the
             // server returns newest first.
-            foreach (var n in unread.AsEnumerable().Reverse())
+            foreach (var n in notifications.AsEnumerable().Reverse())
             {
                 // Add returns false for ids already seen, which also suppresses duplicates within
                 // one response.

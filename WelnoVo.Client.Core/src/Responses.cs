@@ -36,8 +36,8 @@ public sealed record UserInfo(
     string? Email,
     string? Role);
 
-/// <summary>Per-workspace presentation fields (COS-13b) plus the caller's MY annotation
-/// (pin / stored sidebar section, COS-17 — empty/null when they have none).</summary>
+/// <summary>Per-workspace presentation fields plus the caller's own annotation
+/// (pin / stored sidebar section — empty/null when they have none).</summary>
 public sealed record WorkspaceDisplay(
     string Color,
     string Icon,
@@ -88,7 +88,7 @@ public sealed record DirectoryEntry(
     [property: JsonPropertyName("size_bytes")] long? SizeBytes,
     [property: JsonPropertyName("modified_at")] DateTimeOffset? ModifiedAt);
 
-// COS-16: resumable multipart upload.
+// Resumable multipart upload.
 public sealed record UploadInitiateResponse(
     [property: JsonPropertyName("upload_id")] string UploadId,
     [property: JsonPropertyName("part_size")] int PartSize);
