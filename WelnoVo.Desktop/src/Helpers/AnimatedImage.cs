@@ -57,7 +57,7 @@ public sealed class AnimatedImage : FrameworkElement
     public int DecodeWidth { get; set; } = 640;
 
     /// <summary>True once the image has been fetched and decoded.</summary>
-    public bool IsLoaded2 { get; private set; }
+    public bool IsImageLoaded { get; private set; }
 
     /// <summary>True when the image failed to fetch or decode.</summary>
     public bool HasError { get; private set; }
@@ -115,7 +115,7 @@ public sealed class AnimatedImage : FrameworkElement
 
         // Loading is marked complete on both success and failure, so callers see it finished
         // either way.
-        IsLoaded2 = true;
+        IsImageLoaded = true;
         InvalidateMeasure();
         InvalidateVisual();
     }
@@ -126,7 +126,7 @@ public sealed class AnimatedImage : FrameworkElement
         _still = null; _frames = null; _canvas = null;
         _pixels = null; _previous = null; _frameIndex = 0;
         _pixelWidth = _pixelHeight = 0;
-        IsLoaded2 = false; HasError = false;
+        IsImageLoaded = false; HasError = false;
     }
 
     private sealed record GifFrame(byte[] Pixels, int Width, int Height, int Left, int Top, int DelayMs, int Disposal);

@@ -353,9 +353,9 @@ public sealed class PollOptionVM
     /// <summary>
     /// RestWidth fills the rest of the row up to the most-voted option, so all bars share the scale
     /// _max. For example, with votes 3, 1 and 0, _max is 3 and the bar/rest pairs are 3/0, 1/2 and
-    /// 0/3. With no voters, the row is all rest (0/1). The trailing conditional always adds 0.
+    /// 0/3. With no voters, the row is all rest (0/1).
     /// </summary>
-    public GridLength RestWidth => new(_poll.TotalVoters == 0 ? 1 : Math.Max(0, _max - Dto.Votes) + (Dto.Votes == _max ? 0 : 0), GridUnitType.Star);
+    public GridLength RestWidth => new(_poll.TotalVoters == 0 ? 1 : Math.Max(0, _max - Dto.Votes), GridUnitType.Star);
 
     // Choix simple : rond ; choix multiple : carré arrondi.
     public CornerRadius MarkRadius => _poll.Multiple ? new CornerRadius(3) : new CornerRadius(8);

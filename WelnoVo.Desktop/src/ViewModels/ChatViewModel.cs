@@ -241,26 +241,23 @@ public sealed partial class ChatViewModel : ObservableObject
         for (var i = target.Count - 1; i >= 0; i--)
             if (want.All(c => c.Id != target[i].Id)) target.RemoveAt(i);
 
-        for (var target_index = 0; target_index < want.Count; target_index++)
+        for (var targetIndex = 0; targetIndex < want.Count; targetIndex++)
         {
-            var dto = want[target_index];
+            var dto = want[targetIndex];
             if (existing.TryGetValue(dto.Id, out var item))
             {
                 if (item.Dto != dto) item.Dto = dto; // PropertyChanged -> la vue bouge seule
                 var cur = target.IndexOf(item);
                 // Move only while the target index is still inside the list; items that come later
                 // in the server order are placed by their own turn of this loop.
-                if (cur != target_index && target_index < target.Count) target.Move(cur, target_index);
+                if (cur != targetIndex && targetIndex < target.Count) target.Move(cur, targetIndex);
             }
             else
             {
                 var fresh = new ChannelItemVM { Dto = dto };
                 ApplyPresence(fresh);
-                // Math.Min already keeps pos within 0..Count, so the pattern test always holds and
-                // the insert is at target_index, or at the end when the list is shorter.
-                target.Insert(
-                    Math.Min(target_index, target.Count) is var pos && pos <= target.Count ? pos : target.Count,
-                    fresh);
+                // The insert is at targetIndex, or at the end when the list is shorter.
+                target.Insert(Math.Min(targetIndex, target.Count), fresh);
             }
         }
     }

@@ -22,12 +22,12 @@ public partial class TaskEditDialog : Window
     /// Due date is pinned to 18:00 local time and sent as a round-trip ISO 8601 string with the
     /// local offset; null when no date is picked.
     /// </summary>
-    public string? TaskDueAt => DueDatePicker.SelectedDate is { } d ? new DateTimeOffset(d.Date.AddHours(18)).ToString("o") : (string?)null;
+    public string? TaskDueAt => DueDatePicker.SelectedDate is { } d ? new DateTimeOffset(d.Date.AddHours(18)).ToString("o") : null;
     /// <summary>
     /// Start date is pinned to 09:00 local, so a start and due on the same day still keep start
     /// before due.
     /// </summary>
-    public string? TaskStartAt => StartDatePicker.SelectedDate is { } d ? new DateTimeOffset(d.Date.AddHours(9)).ToString("o") : (string?)null;
+    public string? TaskStartAt => StartDatePicker.SelectedDate is { } d ? new DateTimeOffset(d.Date.AddHours(9)).ToString("o") : null;
     public string TaskRecurrence => (RecurrenceBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "none";
     /// <summary>
     /// Splitting on '\n' leaves a trailing '\r' from Windows line breaks; Trim removes it, and
