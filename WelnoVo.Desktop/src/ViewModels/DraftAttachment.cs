@@ -4,13 +4,13 @@ using WelnoVo.Client.Core;
 namespace WelnoVo.Desktop.ViewModels;
 
 /// <summary>
-/// A file, GIF image or gallery image (#291) staged in the compose box. Files first get an
+/// A file, GIF image or gallery image staged in the compose box. Files first get an
 /// uploaded id (shown with an upload percentage); GIF pictures have a source URL.
 /// Ingredients of a future post.
 /// </summary>
 public sealed partial class DraftAttachment : ObservableObject
 {
-    /// <summary>"file", "gif" or "gallery" (#291).</summary>
+    /// <summary>"file", "gif" or "gallery".</summary>
     public string Kind { get; init; } = "file";
     /// <summary>
     /// Defaults to empty so the preview always has a name, even for a GIF.
@@ -49,12 +49,12 @@ public sealed partial class DraftAttachment : ObservableObject
     public System.Windows.Visibility NameVisibility => IsImage ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
     public System.Windows.Visibility ProgressVisibility => IsUploading ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
-    /// <summary>Wire input for sending: an uploaded id, or a GIF URL (#155).</summary>
+    /// <summary>Wire input for sending: an uploaded id, or a GIF URL.</summary>
     public ChatAttachmentInput? ToInput() => Kind == "gif"
         ? (Url is null ? null : new ChatAttachmentInput("gif", null, Url))
         : (Id is null ? null : new ChatAttachmentInput(Kind, Id, null));
 
-    /// <summary>Draft-only preview as a server attachment, for the shared attachment box (#291).
+    /// <summary>Draft-only preview as a server attachment, for the shared attachment box.
     /// Not posted: the real send path uses <see cref="ToInput"/>.</summary>
     public ChatAttachmentDto PreviewDto => new(Kind, Id ?? "", Name, null, IsImage, Url);
 

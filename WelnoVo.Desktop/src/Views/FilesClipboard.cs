@@ -5,7 +5,7 @@ using WelnoVo.Desktop.ViewModels;
 namespace WelnoVo.Desktop.Views;
 
 /// <summary>
-/// Clipboard interno do módulo Ficheiros.
+/// Presse-papiers interne du module Fichiers.
 /// </summary>
 internal static class FilesClipboard
 {
