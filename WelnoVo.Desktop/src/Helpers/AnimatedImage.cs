@@ -377,7 +377,7 @@ public sealed class AnimatedImage : FrameworkElement
         var radius = CornerRadius;
         // A still picture takes precedence; otherwise the animated canvas is drawn and is updated
         // in place by ComposeFrame.
-        var source = _still ?? (BitmapSource?)_canvas;
+        var source = _still ?? _canvas;
         if (source == null)
         {
             dc.DrawRoundedRectangle(PlaceholderBrush, null, rect, radius, radius);

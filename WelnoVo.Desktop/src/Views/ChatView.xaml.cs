@@ -43,9 +43,9 @@ public partial class ChatView : UserControl
         // Scrolling is queued on the dispatcher so it runs after the list has laid out the new
         // items. Any change, including a removal, scrolls to the bottom.
         _vm.Messages.CollectionChanged += (_, _) =>
-            Dispatcher.BeginInvoke((Action)(() => MessagesScroll?.ScrollToEnd()));
+            Dispatcher.BeginInvoke(() => MessagesScroll?.ScrollToEnd());
         _vm.ThreadMessages.CollectionChanged += (_, _) =>
-            Dispatcher.BeginInvoke((Action)(() => ThreadScroll?.ScrollToEnd()));
+            Dispatcher.BeginInvoke(() => ThreadScroll?.ScrollToEnd());
 
         _vm.PropertyChanged += (_, e) =>
         {

@@ -31,18 +31,18 @@ public partial class TasksView : UserControl
         {
             if (_ganttPending) return;
             _ganttPending = true;
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 _ganttPending = false;
                 Gantt.SetTasks(_vm.AllFiltered, _vm.SelectedTask?.Id);
-            }));
+            });
         };
         _vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(TasksViewModel.SelectedTask)) Gantt.SetSelected(_vm.SelectedTask?.Id);
         };
         _vm.Messages.CollectionChanged += (_, _) =>
-            Dispatcher.BeginInvoke((Action)(() => MessagesScroll.ScrollToEnd()));
+            Dispatcher.BeginInvoke(() => MessagesScroll.ScrollToEnd());
         Gantt.TaskOpened += async task => await _vm.SelectTaskAsync(task);
         Gantt.DatesChanged += async (task, startAt, dueAt) =>
         {
