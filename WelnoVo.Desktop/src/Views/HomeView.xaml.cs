@@ -43,7 +43,7 @@ public partial class HomeView : UserControl
     private Window? Owner => Window.GetWindow(this);
     private MainWindow? Main => Owner as MainWindow;
 
-    /// <summary>Salution selon l'heure de la journée.</summary>
+    /// <summary>Salutation selon l'heure de la journée.</summary>
     private static string GreetingText()
     {
         // Hours 0 to 4 fall through both ranges and give "Bonne nuit"; 18 to 23 give "Bonsoir".
